@@ -90,7 +90,7 @@ namespace ErasePdf
             var stream = new InMemoryRandomAccessStream();
             try
             {
-                using (var writer = new Windows.Storage.Streams.DataWriter(stream.GetOutputStreamAt(0)))
+                using (var writer = new DataWriter(stream.GetOutputStreamAt(0)))
                 {
                     writer.WriteBytes(bytes);
                     await writer.StoreAsync();
@@ -130,8 +130,7 @@ namespace ErasePdf
         /// </summary>
         public async Task<BitmapSource> RenderAsync(int index, double scale)
         {
-            PdfPage page = document.GetPage((uint)index);
-            using (page)
+            using (PdfPage page = document.GetPage((uint)index))
             {
                 int w = Math.Max(1, (int)Math.Ceiling(page.Size.Width * scale));
                 int h = Math.Max(1, (int)Math.Ceiling(page.Size.Height * scale));
@@ -219,15 +218,11 @@ namespace ErasePdf
                         BitmapSource image = await RenderAsync(i, renderScale / 96.0);
                         // Гаранция за точните размери на изображението
                         image = FitToTarget(image, imgW, imgH);
-                        List<Rect> captured;
-                        if (!marks.TryGetValue(i, out captured)) captured = new List<Rect>();
-                        // Local copies are used so the pool-thread lambda captures fixed values
-                        // for this page.
-                        var capturedMarks = captured;
-                        bool bin2 = bin;
+                        List<Rect> pageMarks;
+                        if (!marks.TryGetValue(i, out pageMarks)) pageMarks = new List<Rect>();
                         // The frozen bitmap is safe to hand to the pool thread. Progress reports
                         // the count of finished pages, starting at 1.
-                        await Task.Run(() => pdf.AddPage(image, size.Width * DipsToPoints, size.Height * DipsToPoints, capturedMarks, bin2), token);
+                        await Task.Run(() => pdf.AddPage(image, size.Width * DipsToPoints, size.Height * DipsToPoints, pageMarks, bin), token);
                         if (progress != null) progress.Report(i + 1);
                     }
                     token.ThrowIfCancellationRequested();
@@ -254,7 +249,7 @@ namespace ErasePdf
         private static BitmapSource FitToTarget(BitmapSource source, int width, int height)
         {
             if (source.PixelWidth == width && source.PixelHeight == height) return source;
-            var t = new System.Windows.Media.Imaging.TransformedBitmap(source, new ScaleTransform((double)width / source.PixelWidth, (double)height / source.PixelHeight));
+            var t = new TransformedBitmap(source, new ScaleTransform((double)width / source.PixelWidth, (double)height / source.PixelHeight));
             t.Freeze(); return t;
         }
 
