@@ -47,11 +47,11 @@ internal sealed class RasterPdfWriter:IDisposable {
   // Marks are page fractions, and floor and ceiling widen them to whole pixels: on a 100-pixel
   // width, Left 0.123 and Right 0.456 cover columns 12 up to 46 exclusive.
   for(int i=0;i<marks.Count;i++){var mark=marks[i];left[i]=Math.Max(0,(int)Math.Floor(mark.Left*w));top[i]=Math.Max(0,(int)Math.Floor(mark.Top*h));right[i]=Math.Min(w,(int)Math.Ceiling(mark.Right*w));bottom[i]=Math.Min(h,(int)Math.Ceiling(mark.Bottom*h));}
-  var rows=new byte[checked(w*4)];
+  var row=new byte[checked(w*4)];
   var rgb=new byte[checked(w*h*3)];int output=0;bool isGray=true,isBilevel=true;
   var edges=new int[marks.Count*2];var edgeDelta=new int[marks.Count*2];
   for(int y=0;y<h;y++){
-   source.CopyPixels(new Int32Rect(0,y,w,1),rows,w*4,0);int edge=0;
+   source.CopyPixels(new Int32Rect(0,y,w,1),row,w*4,0);int edge=0;
    for(int m=0;m<marks.Count;m++){if(y>=top[m]&&y<bottom[m]){edges[edge]=left[m];edgeDelta[edge]=1;edge++;edges[edge]=right[m];edgeDelta[edge]=-1;edge++;}}
    // Each row's mark edges are sorted and swept; active counts the covering marks, so overlapping
    // marks need no merging.
@@ -63,7 +63,7 @@ internal sealed class RasterPdfWriter:IDisposable {
     // Covered pixels turn white, and others are composited over white with rounding, so alpha 128
     // over black gives 127.
     if(active>0){r=255;g=255;b=255;}
-    else{int a=rows[i+3];b=((a*rows[i])+(255*(255-a))+127)/255;g=((a*rows[i+1])+(255*(255-a))+127)/255;r=((a*rows[i+2])+(255*(255-a))+127)/255;}
+    else{int a=row[i+3];b=((a*row[i])+(255*(255-a))+127)/255;g=((a*row[i+1])+(255*(255-a))+127)/255;r=((a*row[i+2])+(255*(255-a))+127)/255;}
     rgb[output++]=(byte)r;rgb[output++]=(byte)g;rgb[output++]=(byte)b;
     if(isGray&&(r!=g||g!=b))isGray=false;
     if(isBilevel&&((r!=0&&r!=255)||r!=g||g!=b))isBilevel=false;
